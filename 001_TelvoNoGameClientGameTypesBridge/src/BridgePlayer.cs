@@ -446,6 +446,14 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 				return level;
 			}
 		}
+		/// <summary>
+		/// Takes a played card out of the hand and keeps the suit lengths current.
+		/// </summary>
+		internal void remove(int card)
+		{
+			cards[card] = false;
+			calcLengths();
+		}
 		public int calcPoints()
 		{
 			int[] sp = calcSPoints();

@@ -271,6 +271,9 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 
                 case 0x7272A000u:
                     bool check = false;
+                    // Whether the play waits on a person rather than on a computer's card already under way.
+                    int turn = state == GameState.Playing ? tp.NextToPlay : -1;
+                    bool waitingOnPerson = turn >= 0 && (Players[turn].isDummy ? Players[turn].opposite : Players[turn]).Player != null;
                     for (i = 0; i < 4; i++)
                         if (Players[i] != null && Players[i].Player != null && !((LobbyProxy)lobby).MemberInGame(Players[i].Player.ID, game.ID))
                         {
@@ -288,6 +291,10 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                         {
                             case GameState.Bidding:
                                 bp.NextBid();
+                                break;
+                            case GameState.Playing:
+                                if (waitingOnPerson)
+                                    tp.NextPlay();
                                 break;
                         }
                     }
@@ -357,7 +364,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     seat2 = ClientInfo.GetInt(paramseat.content, 0, 4);
                     paramBid = data.GetParameter(ref datapos);
                     bid = ClientInfo.GetInt(paramBid.content, 0, 4);
-                    if (seat2 < 0 || seat2 >= Players.Length || bid < 0 || bid >= BidPanel.bidnames.Length)
+                    if (seat2 < 0 || seat2 >= bp.bids.Length || bid < 0 || bid >= BidPanel.bidnames.Length)
                         break;
 
                     bp.DoBid(seat2, bid);

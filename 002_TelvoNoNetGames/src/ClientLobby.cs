@@ -368,7 +368,7 @@ namespace TelvoNo.Net.Games
 		}
 
 		/// <summary>
-		/// Forgets the game object of a game this member no longer plays in, and closes its window.
+		/// Forgets the game object of a game this member no longer plays in, and takes its window away.
 		/// </summary>
 		private void EndGame(int id)
 		{
@@ -376,8 +376,9 @@ namespace TelvoNo.Net.Games
 			if (game == null)
 				return;
 			GameObjects.Remove(id);
+			// Hidden rather than disposed: a game may still have a pause running that calls back into its window.
 			if (game.SetupForm != null)
-				game.SetupForm.Close();
+				game.SetupForm.Hide();
 		}
 	}
 

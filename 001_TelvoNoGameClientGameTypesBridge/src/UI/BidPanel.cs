@@ -478,7 +478,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 			} else {
 				ByteBuilder bb = new ByteBuilder();
 				bb.AddParameter(ClientInfo.UintToBytes(0x72730004), 1);
-				bb.AddParameter(ClientInfo.IntToBytes(player.Player.ID),	1);  
+				bb.AddParameter(ClientInfo.IntToBytes(controlling.Player.ID),	1);  
 				bb.AddParameter(ClientInfo.IntToBytes(game.Game.ID),	1);  
 		       		game.Lobby.SendMessage(0x72720001, bb.Read(0, bb.Length), 0); 
 			}

@@ -63,10 +63,10 @@ public class SetupForm : System.Windows.Forms.Form {
 	/// any phase panel.
 	/// </summary>
 	private void AddPanel(Panel p) {
-		p.Anchor = AnchorStyles.Left|AnchorStyles.Right|AnchorStyles.Top|AnchorStyles.Bottom;
-		p.Location = new Point(0, 0);
-		p.Size = new Size(this.ClientSize.Width, this.bottomPanel.Top);
+		// Docked in front of the bottom panel, so it keeps to the space above it whatever size the form gets.
+		p.Dock = DockStyle.Fill;
 		this.Controls.Add(p);
+		p.BringToFront();
 	}
 	
 	private void InitializeComponent() {
@@ -273,6 +273,8 @@ public class SetupForm : System.Windows.Forms.Form {
 		// SetupForm
 		// 
 		this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
+		// The phase panels lay out their own controls from their size; scaling them again would push the bid grid off the form.
+		this.AutoScale = false;
 		this.BackColor = System.Drawing.Color.ForestGreen;
 		this.ClientSize = new System.Drawing.Size(314, 329);
 		this.ControlBox = false;

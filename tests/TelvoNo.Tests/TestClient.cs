@@ -72,7 +72,12 @@ namespace TelvoNo.Tests
 		/// </summary>
 		public ByteBuilder Wait(uint code)
 		{
-			DateTime end = DateTime.Now.AddSeconds(5);
+			return Wait(code, 5);
+		}
+
+		private ByteBuilder Wait(uint code, double seconds)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
 			lock (received)
 			{
 				while (true)
@@ -106,8 +111,7 @@ namespace TelvoNo.Tests
 		{
 			try
 			{
-				Thread.Sleep(300);
-				Wait(code);
+				Wait(code, 0.5);
 				return true;
 			}
 			catch (Exception)

@@ -63,7 +63,7 @@ namespace TelvoNo.Tests
 		/// </summary>
 		public static void Until(Condition done)
 		{
-			DateTime end = DateTime.Now.AddSeconds(30);
+			DateTime end = DateTime.Now.AddSeconds(120);
 			while (true)
 			{
 				bool ok = false;

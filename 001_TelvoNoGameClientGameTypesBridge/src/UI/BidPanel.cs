@@ -335,7 +335,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 
 		/// <summary>
 		/// Pass is always allowed; Dbl needs doublestate 0 and Redbl needs 1, and both need a real
-		/// bid on the table.
+		/// bid on the table. Dbl may not follow partner's bid, nor Redbl partner's double.
 		/// </summary>
 		internal bool CanBid(int bid)
 		{
@@ -345,7 +345,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 			{
 				return	highest > 0 &&
 					doublestate == (bid - 1) &&
-					!(bidNo >= 2 && bids[bidNo-2] > bids[bidNo-1]);
+					!(bidNo >= 2 && (bid == 1 ? bids[bidNo-2] > bids[bidNo-1] : bids[bidNo-2] == 1));
 						
 			} else 
 				return (bid > highest);

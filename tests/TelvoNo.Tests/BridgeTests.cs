@@ -309,7 +309,8 @@ namespace TelvoNo.Tests
 					GA.bp.DoBid(i, 0);
 				GA.bp.NextBid();
 			});
-			UiThread.Until(delegate { return GA.dealer == 1 && HasLine(GA, "Everyone passed, redealing"); });
+			// The computers may pass a new deal out again, so the dealer moves on at least once.
+			UiThread.Until(delegate { return GA.dealer >= 1 && HasLine(GA, "Everyone passed, redealing"); });
 		}
 
 		[Fact]

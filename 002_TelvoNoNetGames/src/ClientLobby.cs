@@ -252,6 +252,7 @@ namespace TelvoNo.Net.Games
 					case MSG_GAME_INFO:
 					{
 						int id = GetInt(p, ref pos);
+						int afterID = pos;
 						// Updated in place: games read their own GameInfo.
 						GameInfo gi = games[id] as GameInfo;
 						if (gi == null)
@@ -274,11 +275,7 @@ namespace TelvoNo.Net.Games
 						if (Array.IndexOf(gi.Players, myID) < 0)
 							EndGame(id);
 						else if (game != null)
-						{
-							pos = 0;
-							p.GetParameter(ref pos);
-							game.ProcessGameCode(proxy, code, p, ref pos);
-						}
+							game.ProcessGameCode(proxy, code, p, ref afterID);
 						else if (MakeGame != null)
 						{
 							game = MakeGame(this, gi);

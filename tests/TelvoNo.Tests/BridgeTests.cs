@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using TelvoNo.GameClient.GameTypes.Bridge;
 using TelvoNo.GameClient.GameTypes.Bridge.UI;
@@ -99,14 +100,16 @@ namespace TelvoNo.Tests
 		}
 
 		/// <summary>
-		/// alice plays whatever card she is offered first, by clicking it, until all 13 tricks are done.
+		/// alice plays whatever card she is offered first, by clicking it, until all 13 tricks are done; meanwhile is called at each look.
 		/// </summary>
-		internal void PlayToTheEnd()
+		internal void PlayToTheEnd(ThreadStart meanwhile)
 		{
 			UiThread.Do(delegate { FindButton(GA.bp, "Click here to proceed").PerformClick(); });
 			UiThread.Until(delegate { return GA.state == GameState.Playing; });
 			UiThread.Until(delegate
 			{
+				if (meanwhile != null)
+					meanwhile();
 				TrickPanel tp = GA.tp;
 				int n = tp.NextToPlay;
 				if (n >= 0 && GA.IsControlled(n))
@@ -190,7 +193,7 @@ namespace TelvoNo.Tests
 			Table(false);
 			SitAndStart();
 			PassToTheEnd();
-			PlayToTheEnd();
+			PlayToTheEnd(null);
 			UiThread.Do(delegate
 			{
 				TrickPanel tp = GA.tp;
@@ -223,7 +226,7 @@ namespace TelvoNo.Tests
 			Table(false);
 			SitAndStart();
 			PassToTheEnd();
-			PlayToTheEnd();
+			PlayToTheEnd(null);
 			int dealer = 0;
 			UiThread.Do(delegate
 			{
@@ -247,22 +250,44 @@ namespace TelvoNo.Tests
 		public void ARemoteHumanIsAskedAndIsReplacedByTheComputerWhenLeaving()
 		{
 			Table(true);
-			UiThread.Do(delegate { GB.MySeat = 0; });
-			UiThread.Until(delegate { return GA.Players[0].Player != null; });
+			UiThread.Do(delegate { GB.MySeat = 1; });
+			UiThread.Until(delegate { return GA.Players[1].Player != null; });
 			SitAndStart();
+			bool asked = false;
+			// alice (South) opens 7NT, so she declares and bob (East) defends; bob passes when he is asked.
 			UiThread.Until(delegate
 			{
-				if (BidButton(GA, 0).Enabled)
-					BidButton(GA, 0).PerformClick();
-				return BidButton(GB, 0).Enabled;
+				if (BidButton(GA, 37).Enabled)
+					BidButton(GA, 37).PerformClick();
+				if (BidButton(GB, 0).Enabled)
+				{
+					asked = true;
+					BidButton(GB, 0).PerformClick();
+				}
+				return FindButton(GA.bp, "Click here to proceed") != null;
+			});
+			Assert.True(asked);
+			UiThread.Do(delegate { Assert.Equal(GA.bp.bids, GB.bp.bids); });
+
+			// bob leaves while the table waits for his card; the computer plays East and the deal goes on.
+			bool left = false;
+			DateTime turn = DateTime.MinValue;
+			PlayToTheEnd(delegate
+			{
+				if (turn == DateTime.MinValue && GA.tp.NextToPlay == 1)
+					turn = DateTime.Now;
+				if (!left && turn != DateTime.MinValue && DateTime.Now > turn.AddSeconds(1))
+				{
+					left = true;
+					B.LeaveGame(ID);
+				}
 			});
 			UiThread.Do(delegate
 			{
-				Assert.Equal(GA.bp.bids, GB.bp.bids);
-				B.LeaveGame(ID);
+				Assert.True(left);
+				Assert.Null(GA.Players[1].Player);
+				Assert.Equal(13, GA.TricksWon[0] + GA.TricksWon[1]);
 			});
-			UiThread.Until(delegate { return GA.Players[0].Player == null; });
-			PassToTheEnd();
 		}
 
 		[Fact]

@@ -147,12 +147,12 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
             else
             {
                 b.AddParameter(ClientInfo.IntToBytes(game.ID), 1);
+                b.AddParameter(Encoding.UTF8.GetBytes("autofill"), 3);
 
                 for (i = 0; i < 4; i++)
                     b.AddParameter(Encoding.UTF8.GetBytes("p " + i), 3);
 
                 b.AddParameter(Encoding.UTF8.GetBytes("dealer"), 3);
-                b.AddParameter(Encoding.UTF8.GetBytes("autofill"), 3);
                 b.AddParameter(Encoding.UTF8.GetBytes("state"), 3);
                 lobby.SendMessage(0x7272E006u, b.Read(0, b.Length), 0);
             }

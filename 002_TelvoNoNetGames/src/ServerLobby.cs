@@ -773,7 +773,7 @@ namespace TelvoNo.Net.Games
 							break;
 
 						if (success)
-							AddToGame(gi, caller, requester, 0);
+							AddToGame(gi, pci, requester, 0);
 
 						DoServerLog(mem, who, "Join Request Response", (success ? "Allowed" : "Denied") + ": " + msg);
 

@@ -153,6 +153,13 @@ namespace TelvoNo.Tests
 			});
 			UiThread.Until(delegate { return GA.Players[0].Player == null && GB.Players[0].Player == null; });
 			UiThread.Until(delegate { return HasLine(GA, "bob: hello") && HasLine(GB, "bob: hello"); });
+
+			// One who joins after a seat was left sees the computer there, as the owner does.
+			UiThread.Do(delegate { B.LeaveGame(ID); });
+			UiThread.Until(delegate { return B.GameObjects.Count == 0; });
+			UiThread.Do(delegate { B.JoinGame(ID, ""); });
+			UiThread.Until(delegate { return B.GameObjects[ID] != null && (GB = (BridgeGame)B.GameObjects[ID]).state == GameState.Setup; });
+			UiThread.Do(delegate { Assert.Equal("Computer", GB.GetPlayerName(0)); });
 		}
 
 		static bool HasLine(BridgeGame g, string text)

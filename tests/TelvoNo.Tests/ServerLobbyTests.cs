@@ -139,6 +139,16 @@ namespace TelvoNo.Tests
 			Join(a, b, game);
 			Assert.Equal(new int[] { a.ID, b.ID }, Players(a, 2));
 
+			// One who joins a game under way is told it has started; the creator is not told again.
+			a.Send(START_GAME, game, 0);
+			a.Wait(START_GAME);
+			TestClient c = TestClient.SignIn(port, "carol");
+			Join(a, c, game);
+			c.Wait(START_GAME);
+			Assert.False(a.Gets(START_GAME));
+			c.Send(LEAVE_GAME, game);
+			c.Wait(LEAVE_GAME);
+
 			a.Send(LEAVE_GAME, game);
 			ByteBuilder left = a.Wait(LEAVE_GAME);
 			int pos = 0;

@@ -122,7 +122,8 @@ namespace TelvoNo.GameClient
 				members.Lines.Add(new Line(mi.ID == l.MyID ? Color.Yellow : Color.White, mi.DisplayName));
 			members.Invalidate();
 
-			int selected = games.SelectedIndex;
+			// The selection stays on the same game while the list changes, and goes with it.
+			object selected = games.SelectedIndex >= 0 ? gameIDs[games.SelectedIndex] : null;
 			games.Lines.Clear();
 			gameIDs.Clear();
 			foreach (GameInfo gi in l.games.Values)
@@ -131,7 +132,7 @@ namespace TelvoNo.GameClient
 				games.Lines.Add(new Line(Color.White, gi.Name + " (" + gi.GameType.Substring(gi.GameType.LastIndexOf('/') + 1) + " v" + gi.Version + "), " +
 					gi.Players.Length + "/" + gi.MaxPlayers + " players" + ((gi.Flags & 1) != 0 ? ", locked" : "")));
 			}
-			games.SelectedIndex = selected < gameIDs.Count ? selected : -1;
+			games.SelectedIndex = gameIDs.IndexOf(selected);
 			games.Invalidate();
 		}
 
@@ -151,7 +152,7 @@ namespace TelvoNo.GameClient
 
 		private void LeaveClick(object sender, EventArgs e)
 		{
-			if (games.SelectedIndex >= 0)
+			if (games.SelectedIndex >= 0 && lobby.MemberInGame(lobby.MyID, (int)gameIDs[games.SelectedIndex]))
 				lobby.LeaveGame((int)gameIDs[games.SelectedIndex]);
 		}
 

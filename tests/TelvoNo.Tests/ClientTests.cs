@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using TelvoNo.Components;
 using TelvoNo.GameClient;
@@ -63,16 +64,34 @@ namespace TelvoNo.Tests
 			});
 			UiThread.Until(delegate { return alice.Lobby.Me != null && bob.Lobby.Me != null; });
 
-			UiThread.Do(delegate { alice.Lobby.CreateGame(16, "http://www.gamehost.example/GameType/Bridge", "1.0.1", "table", ""); });
-			UiThread.Until(delegate { return alice.Lobby.GameObjects.Count == 1 && bob.Lobby.games.Count == 1; });
-			int id = 0;
+			string bridge = "http://www.gamehost.example/GameType/Bridge";
 			UiThread.Do(delegate
 			{
-				foreach (int k in bob.Lobby.games.Keys)
-					id = k;
-				bob.Lobby.JoinGame(id, "");
+				alice.Lobby.CreateGame(16, bridge, "1.0.1", "table", "");
+				alice.Lobby.CreateGame(16, bridge, "1.0.1", "other", "");
+			});
+			UiThread.Until(delegate { return alice.Lobby.GameObjects.Count == 2 && bob.Lobby.games.Count == 2; });
+			int id = 0;
+			LineEditor list = (LineEditor)typeof(MainForm).GetField("games", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bob);
+			UiThread.Do(delegate
+			{
+				foreach (GameInfo gi in bob.Lobby.games.Values)
+					if (gi.Name == "other")
+						id = gi.ID;
+				for (int i = 0; i < list.Lines.Count; i++)
+					if (((Line)list.Lines[i]).Text.StartsWith("other"))
+						list.SelectedIndex = i;
+				alice.Lobby.CreateGame(16, bridge, "1.0.1", "third", "");
+			});
+			// bob joins the game he selected, though a new game has moved it in the list.
+			UiThread.Until(delegate { return alice.Lobby.GameObjects.Count == 3 && bob.Lobby.games.Count == 3; });
+			UiThread.Do(delegate
+			{
+				bob.Show();
+				BridgeTests.FindButton(bob, "Join game").PerformClick();
 			});
 			UiThread.Until(delegate { return bob.Lobby.GameObjects.Count == 1; });
+			Assert.True(bob.Lobby.GameObjects.ContainsKey(id));
 
 			IGame mine = (IGame)alice.Lobby.GameObjects[id], theirs = (IGame)bob.Lobby.GameObjects[id];
 			Assert.Equal("TelvoNo.GameClient.GameTypes.Bridge.BridgeGame", theirs.GetType().FullName);
@@ -82,7 +101,8 @@ namespace TelvoNo.Tests
 			UiThread.Until(delegate { return !theirs.SetupForm.Visible && bob.Lobby.GameObjects.Count == 0; });
 			UiThread.Do(delegate
 			{
-				mine.SetupForm.Hide();
+				foreach (IGame g in alice.Lobby.GameObjects.Values)
+					g.SetupForm.Hide();
 				alice.Close();
 				bob.Close();
 			});

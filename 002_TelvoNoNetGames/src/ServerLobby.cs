@@ -905,7 +905,7 @@ namespace TelvoNo.Net.Games
 							string param = Encoding.UTF8.GetString(p.GetParameter(ref pos).content);
 							bb.AddParameter(Encoding.UTF8.GetBytes(param), PARAM_STRING);
 
-							Parameter data = (Parameter)table[param];
+							Parameter data = (Parameter)(table[param] ?? new Parameter(new byte[0], 0));
                             if (data.Type == 0)
                                 caller.SendMessage(MSG_WARNING, Encoding.UTF8.GetBytes(String.Format(Strings.NoData, Strings.Parameter, param)), PARAM_STRING);
 
@@ -1156,7 +1156,7 @@ namespace TelvoNo.Net.Games
                         {
                             string param = Encoding.UTF8.GetString(p.GetParameter(ref pos).content);
 
-                            Parameter data = (Parameter)table[param];
+                            Parameter data = (Parameter)(table[param] ?? new Parameter(new byte[0], 0));
                             if (data.Type == 0)
                                 caller.SendMessage(MSG_WARNING, Encoding.UTF8.GetBytes(String.Format(Strings.NoData, Strings.Parameter, param)), PARAM_STRING);
 

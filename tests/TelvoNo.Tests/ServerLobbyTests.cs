@@ -258,6 +258,24 @@ namespace TelvoNo.Tests
 			TestClient.Int(got, ref pos);
 			TestClient.Str(got, ref pos);
 			Assert.Equal("alice", TestClient.Str(got, ref pos));
+
+			// A name never set gives a warning; the names after it are still read and the member stays.
+			b.Send(GAME_DATA, game, "nothing", "state");
+			Assert.Equal(String.Format(Strings.NoData, Strings.Parameter, "nothing"), b.WaitText(WARNING));
+			got = b.Wait(GAME_DATA);
+			pos = 0;
+			for (int i = 0; i < 3; i++)
+				got.GetParameter(ref pos);
+			Assert.Equal("state", TestClient.Str(got, ref pos));
+			Assert.Equal(2, TestClient.Int(got, ref pos));
+			b.Send(GAME_TYPE_DATA, game, "nothing", "best");
+			Assert.Equal(String.Format(Strings.NoData, Strings.Parameter, "nothing"), b.WaitText(WARNING));
+			got = b.Wait(GAME_TYPE_DATA);
+			pos = 0;
+			for (int i = 0; i < 4; i++)
+				got.GetParameter(ref pos);
+			Assert.Equal("alice", TestClient.Str(got, ref pos));
+			Assert.False(b.Closed);
 		}
 
 		[Fact]

@@ -420,7 +420,7 @@ namespace TelvoNo.Net.Games
         /// </summary>
         public GameInfo CreateServersideGame(IServersideGameType gametype, int maxplayers, uint flags, string name, string pwd)
         {
-            GameInfo gi = CreateGame(-1, SERVERSIDE_MAX_PLAYERS, gametype.URL, gametype.Version, flags, name, pwd);
+            GameInfo gi = CreateGame(-1, maxplayers, gametype.URL, gametype.Version, flags, name, pwd);
             ServerLobbyProxy proxy = new ServerLobbyProxy(this);
             gi.Game = gametype.CreateGame(proxy, gi);
             gi.Game.Lobby = proxy;
@@ -769,6 +769,12 @@ namespace TelvoNo.Net.Games
 							break;
 						}
 
+						if (gi.CreatorID != mem.ID)
+						{
+                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.Modify, Strings.Game, who)), PARAM_STRING);
+							break;
+						}
+
 						if (pci == null)
 							break;
 
@@ -919,19 +925,19 @@ namespace TelvoNo.Net.Games
 
 					case MSG_FIND_GAME_TYPE:
 					{
-						bytes = new byte[0];
+						byte[] typeinfo = new byte[0];
 
 						string gametype = Encoding.UTF8.GetString(p.GetParameter(ref pos).content);
 						string gameversion = Encoding.UTF8.GetString(p.GetParameter(ref pos).content);
 						
 						if (FindGameType != null)
 						{
-							bytes = FindGameType(this, gametype, gameversion);
+							typeinfo = FindGameType(this, gametype, gameversion);
 						}
 						
 						bb.AddParameter(Encoding.UTF8.GetBytes(gametype), PARAM_STRING);
 						bb.AddParameter(Encoding.UTF8.GetBytes(gameversion), PARAM_STRING);
-						bb.AddParameter(bytes, PARAM_BYTES);
+						bb.AddParameter(typeinfo, PARAM_BYTES);
 						caller.SendMessage(MSG_GAME_TYPE_INFO, bb.Read(0, bb.Length));
 						break;
 					}
@@ -1018,6 +1024,12 @@ namespace TelvoNo.Net.Games
                         if (gi == null)
                         {
                             caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.UnknownGame, gameid)), PARAM_STRING);
+                            break;
+                        }
+
+                        if (!MemberInGame(mem.ID, gi.ID))
+                        {
+                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.Access, Strings.Game, gameid)), PARAM_STRING);
                             break;
                         }
 

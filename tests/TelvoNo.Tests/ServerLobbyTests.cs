@@ -381,12 +381,20 @@ namespace TelvoNo.Tests
 			Assert.Equal(Strings.AlreadyJoined, a.WaitText(ERROR));
 			b.Send(0x7272E001, small);
 			Assert.Equal(String.Format(Strings.NoRight, Strings.Close, Strings.Game, small), b.WaitText(ERROR));
+			// Only a player can leave a game; the creator's one-player game stays.
+			b.Send(LEAVE_GAME, small);
+			Assert.Equal(String.Format(Strings.NoRight, Strings.Access, Strings.Game, small), b.WaitText(ERROR));
+			Assert.True(lobby.games.ContainsKey(small));
 
 			int locked = Create(a, 4, "secret");
 			b.Send(JOIN_GAME, locked, 1, "guess");
 			Assert.Equal(Strings.GameLocked, Refusal(b));
 			b.Send(JOIN_GAME, locked, 1, "secret");
 			a.Wait(JOIN_GAME);
+			// Only the creator answers a request to join.
+			c.Send(JOIN_REQUEST_RESPONSE, b.ID, 1, locked, 1, "come in");
+			Assert.Equal(String.Format(Strings.NoRight, Strings.Modify, Strings.Game, locked), c.WaitText(ERROR));
+			Assert.False(lobby.MemberInGame(b.ID, locked));
 
 			a.Send(0x72723009, locked, 3);
 			Sync(a);

@@ -69,6 +69,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 				voids[i] = false;
 			voids[4] = true;
 			points = -1;
+			partner_points = 0;
 			bids = 0;
 			suits_shown[0] = suits_shown[1] = suits_shown[2] = suits_shown[3] = false;
 			partner_suits_shown[0] = partner_suits_shown[1] = partner_suits_shown[2] = partner_suits_shown[3] = false;
@@ -601,15 +602,13 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 			return (i_have_winner(suit) || partner_has_winner(suit));
 		}
 		/// <summary>
-		/// True when the highest card not yet played and not held by this player is... Read as
-		/// written: the scan skips this hand's own cards, so cards[highest] is always false and
-		/// this returns false.
+		/// True when the highest card of the suit not yet played is in this hand.
 		/// </summary>
 		public bool i_have_winner(int suit)
 		{
 			int i, highest = -1;
 			for (i = suit*13+12; i>=suit*13; i--)
-				if (!cardsgone[i] && !cards[i])
+				if (!cardsgone[i])
 				{
 					highest = i;
 					break;
@@ -1144,7 +1143,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 					 // find highest card below trick in dummy's hand
 					int card_on_trick = t.cards[(t.winning-t.leader+4)%4];
 					int lowest_but_not_below = card_on_trick - 1;
-					for (int i = lowest_but_not_below; i < (t.suit+1)*13; i++)
+					for (int i = card_on_trick; i < (t.suit+1)*13; i++)
 					{
 						if (p.game.dummy.cards[i])
 							lowest_but_not_below = i;
@@ -1756,23 +1755,26 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 			int count = 0;
 			for (int i = 0; i<4; i++)
 			{
+				SolidBrush brush = new SolidBrush(Constants.suitcols[i]);
 				g.DrawImage((Image) Constants.suitimagessmall[i], x, y+i*15);
 				int count2 = 0;
 				for (int j = 0; j<13; j++)
 					if (cards[j+i*13])
 					{
 						float width = g.MeasureString(Constants.cardnames[j], f).Width;
-						g.DrawString(Constants.cardnames[j], f, new SolidBrush(Constants.suitcols[i]), x+15+count2*12-width/2, y+i*15);
+						g.DrawString(Constants.cardnames[j], f, brush, x+15+count2*12-width/2, y+i*15);
 						if (active)
 							if (suit == -1 || suit == i || lengths[suit]==0)
 						{
 							regions[count++] = new ActiveRegion(x+15+count2*12-width/2, y+i*15, width, 10, j+i*13);
-							g.DrawLine(new Pen(Color.Aqua), x+15+count2*12-width/2, y+13+i*15, x+15+count2*12+width/2, y+13+i*15);
+							g.DrawLine(Pens.Aqua, x+15+count2*12-width/2, y+13+i*15, x+15+count2*12+width/2, y+13+i*15);
 						}
 						count2++;
 					}
+				brush.Dispose();
 			}
-			g.DrawString(this.ToString(), f, new SolidBrush(Color.DarkBlue), (float)x, (float)(y-15));
+			g.DrawString(this.ToString(), f, Brushes.DarkBlue, (float)x, (float)(y-15));
+			f.Dispose();
 		}
 		public override string ToString()
 		{

@@ -29,7 +29,9 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
             private void run()
             {
                 System.Threading.Thread.Sleep(wait);
-                this.c.Invoke(mi);
+                // The window may have been closed during the pause; then there is nothing left to run.
+                if (!this.c.IsDisposed)
+                    this.c.Invoke(mi);
             }
         }
     }

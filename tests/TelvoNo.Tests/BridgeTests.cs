@@ -402,6 +402,57 @@ namespace TelvoNo.Tests
 			});
 		}
 
+		/// <summary>
+		/// Gives p these cards alone, as a new deal does.
+		/// </summary>
+		static void Deal(BridgePlayer p, params int[] cards)
+		{
+			p.clear();
+			foreach (int c in cards)
+				p.cards[c] = true;
+			p.calcLengths();
+		}
+
+		[Fact]
+		public void TheComputerJudgesEachDealAfreshAndKnowsItsOwnWinners()
+		{
+			Table(false);
+			UiThread.Do(delegate
+			{
+				BidPanel bp = GA.bp;
+				BridgePlayer east = GA.Players[1];
+				int[] hand = { 0, 1, 2, 11, 12, 13, 14, 24, 26, 27, 36, 39, 40 };
+				GA.dealer = 0;
+				// East opens 1C and West jumps to 4C, so East thinks West strong.
+				Deal(east, hand);
+				bp.Clear();
+				int[] calls = { 3, 0, 18, 0 };
+				for (int i = 0; i < 4; i++)
+					bp.DoBid(i, calls[i]);
+				// Next deal West only answers 1D: 12 points with a diamond fit go no higher than 1NT.
+				Deal(east, hand);
+				bp.Clear();
+				calls = new int[] { 3, 0, 4, 0 };
+				for (int i = 0; i < 4; i++)
+					bp.DoBid(i, calls[i]);
+				Assert.Equal(7, east.GetAIBid(bp, 4).Value);
+				Assert.True(east.i_have_winner(0));
+
+				// North leads the two of clubs; East, void, with dummy after him, ruffs with his lowest trump.
+				GA.trumps = 2;
+				GA.declarer = 0;
+				GA.contract.bid = 10;
+				Deal(east, 14, 15, 27, 28, 41);
+				Deal(GA.Players[2], 5, 6, 20);
+				GA.dummy = GA.Players[2];
+				Trick t = new Trick(0);
+				t.cards[0] = 0;
+				t.suit = 0;
+				t.played = 1;
+				Assert.Equal(27, east.GetCard(t, east).Value);
+			});
+		}
+
 		[Fact]
 		public void RubberScoring()
 		{

@@ -68,6 +68,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 			int h = (this.ClientSize.Height - 15) / 8;
 			// Left margin so the five-column grid sits on the right half of the panel.
 			int sp = this.ClientSize.Width - 5 * w;
+			Font oldbig = fbig, oldmid = fmid, oldsmall = fsmall;
 			
 			fbig = new Font("Arial", h * 0.3f, FontStyle.Bold);
 			fmid = new Font("Arial", h * 0.25f);
@@ -90,6 +91,11 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 				buttons[i].Size = new Size(w, h);
 				buttons[i].Font = fsmall;
 			}
+			if (nextPhase != null) nextPhase.Font = fmid;
+			// The fonts made at the last resize are no longer used by any control.
+			if (oldbig != null) oldbig.Dispose();
+			if (oldmid != null) oldmid.Dispose();
+			if (oldsmall != null) oldsmall.Dispose();
 
 			Invalidate();
 		}
@@ -289,7 +295,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 			System.Console.WriteLine("Submitted bid " + bid + " at " + posn);
 			// A real bid not above the current highest would be rejected, so it is sent as Pass
 			// instead.
-			if (bid > 2 && bid < highest)
+			if (bid > 2 && bid <= highest)
 				bid = 0; // just instead pass
 
 			ByteBuilder bb = new ByteBuilder();

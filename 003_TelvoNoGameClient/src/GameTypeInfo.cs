@@ -54,9 +54,16 @@ namespace TelvoNo.GameClient
 		public static IGameType LoadContent(string filename) {
 			PluginInfo pi = new PluginInfo();
 			PluginLoader pl = PluginLoader.Make(pi);
+			IGameType gto = null;
 
-			pl.SetAssembly(filename);
-			return pl.GetClientsideInfo();
+			try {
+				pl.SetAssembly(filename);
+				gto = pl.GetClientsideInfo();
+				return gto;
+			} finally {
+				// A file that gives no game type leaves nothing in its domain, so the domain goes; a game type lives on in its own.
+				if (gto == null) AppDomain.Unload(pi.domain);
+			}
 		}
 
 		public static void LoadGameTypes(ArrayList al, LineEditor le, string folder) {

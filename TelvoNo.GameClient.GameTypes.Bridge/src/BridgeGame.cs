@@ -222,7 +222,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                 }
                 else
                 {
-                    SendToGameOwner(0x72730000u, new byte[0], 0);
+                    SendToGameOwner(BridgeCommands.StandUp, new byte[0], 0);
                 }
             }
             if (value != -1)
@@ -234,7 +234,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                 }
                 else
                 {
-                    SendToGameOwner(0x72730001u, ClientInfo.IntToBytes(value), 1);
+                    SendToGameOwner(BridgeCommands.SitDown, ClientInfo.IntToBytes(value), 1);
                 }
             }
         }
@@ -325,7 +325,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     string message = Encoding.UTF8.GetString(data.GetParameter(ref datapos).content);
                     ((SetupForm)SetupForm).Chat.AddLine(Color.White, message);
                     break;
-                case 0x72730000u:
+                case BridgeCommands.StandUp:
 					if (!OwnsGame) break;
                     Parameter param = data.GetParameter(ref datapos);
                     int id = ClientInfo.GetInt(param.content, 0, 4);
@@ -334,7 +334,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     DoSetSeat(cur, null);
 
                     break;
-                case 0x72730001u:
+                case BridgeCommands.SitDown:
 					if (!OwnsGame) break;
                     Parameter param1, param2;
                     int id2;
@@ -351,12 +351,12 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     if (cur == -1 && (Players[seat] == null || Players[seat].Player == null))
                         DoSetSeat(seat, ((LobbyProxy)lobby).Member(id2));
                     break;
-                case 0x72730002u:
+                case BridgeCommands.RequestBid:
                     bp.DoButtons(true);
                     bp.UpdateText();
                     bp.Invalidate();
                     break;
-                case 0x72730003u:
+                case BridgeCommands.Bid:
 
                     Parameter paramseat, paramBid;
                     int seat2, bid;
@@ -375,11 +375,11 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     if (OwnsGame)
                         bp.NextBid();
                     break;
-                case 0x72730004u:
+                case BridgeCommands.RequestCard:
                     tp.UpdateText();
                     tp.Invalidate();
                     break;
-                case 0x72730005u:
+                case BridgeCommands.PlayCard:
 
                     Parameter paramseat2, paramCard;
                     int seat3, card;

@@ -216,9 +216,9 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 						bb.AddParameter(ClientInfo.IntToBytes(this.game.Game.ID),	1);  
 						bb.AddParameter(System.Text.Encoding.UTF8.GetBytes("No declarer found in suit " + Constants.suits[suit] + "!"), 1);
 						game.Lobby.SendMessage(0x72720003, bb.Read(0, bb.Length), 0); 
-						Finished(0, "No bids could be found!", "Click here to return to the setup screen");
+						Finished((int) GameState.Setup, "No bids could be found!", "Click here to return to the setup screen");
 					} else {
-						Finished(2, "The auction is over; " + game.GetPlayerName(declarer) + " is declarer", "Click here to proceed");
+						Finished((int) GameState.Playing, "The auction is over; " + game.GetPlayerName(declarer) + " is declarer", "Click here to proceed");
 					}
 
 					Invalidate();
@@ -256,7 +256,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 				game.Players[hisPosn].GetAIBid(this, bidNo);
 				DoButtons(true);
 			} else {
-				bb.AddParameter(ClientInfo.UintToBytes(0x72730002), 1);
+				bb.AddParameter(ClientInfo.UintToBytes(BridgeCommands.RequestBid), 1);
 				bb.AddParameter(ClientInfo.IntToBytes(game.Players[hisPosn].Player.ID),	1);  
 				bb.AddParameter(ClientInfo.IntToBytes(game.Game.ID),	1);  
 
@@ -299,7 +299,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 				bid = 0; // just instead pass
 
 			ByteBuilder bb = new ByteBuilder();
-			bb.AddParameter(ClientInfo.UintToBytes(0x72730003), 1);
+			bb.AddParameter(ClientInfo.UintToBytes(BridgeCommands.Bid), 1);
 			bb.AddParameter(ClientInfo.IntToBytes(game.Game.ID),	1);  
 			bb.AddParameter(ClientInfo.IntToBytes(posn),	1);  
 			bb.AddParameter(ClientInfo.IntToBytes(bid),	1);  
@@ -483,7 +483,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 				Invalidate();
 			} else {
 				ByteBuilder bb = new ByteBuilder();
-				bb.AddParameter(ClientInfo.UintToBytes(0x72730004), 1);
+				bb.AddParameter(ClientInfo.UintToBytes(BridgeCommands.RequestCard), 1);
 				bb.AddParameter(ClientInfo.IntToBytes(controlling.Player.ID),	1);  
 				bb.AddParameter(ClientInfo.IntToBytes(game.Game.ID),	1);  
 		       		game.Lobby.SendMessage(0x72720001, bb.Read(0, bb.Length), 0); 
@@ -495,7 +495,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 			System.Console.WriteLine("Submitted card " + card + " at " + posn);
 
 			ByteBuilder bb = new ByteBuilder();
-			bb.AddParameter(ClientInfo.UintToBytes(0x72730005), 1);
+			bb.AddParameter(ClientInfo.UintToBytes(BridgeCommands.PlayCard), 1);
 			bb.AddParameter(ClientInfo.IntToBytes(game.Game.ID),	1);  
 			bb.AddParameter(ClientInfo.IntToBytes(posn),	1);  
 			bb.AddParameter(ClientInfo.IntToBytes(card),	1); 
@@ -589,7 +589,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 				currentTrick++;
 
 			if (currentTrick >= 13) 
-				Finish(3, "Click here to continue");
+				Finish((int) GameState.Debrief, "Click here to continue");
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
@@ -723,11 +723,11 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 
 		internal void Clear()
 		{
-			// After game over the state goes back to Setup (0) instead of a new round.
-			if ((game).Score.gameover)
+			// After game over the state goes back to Setup instead of a new round.
+			if (game.Score.gameover)
 			{
 				next.Text = "Start a new game";
-				next.Tag = 0;
+				next.Tag = (int) GameState.Setup;
 			} else {
 				next.Text = "Go to the next round";
 				next.Tag = (int) GameState.Bidding;

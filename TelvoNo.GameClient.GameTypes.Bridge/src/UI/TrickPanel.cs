@@ -15,7 +15,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 			if (currentTrick < 13)
 				Tricks[currentTrick] = new Trick(done.winning);
 			else
-				Finish(3, "Click here to continue");
+				Finish((int) GameState.Debrief, "Click here to continue");
 			UpdateText();
 			Invalidate();
 		}

@@ -65,7 +65,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                         if (OwnsGame)
                         {
                             b.AddParameter(ClientInfo.IntToBytes(game.ID), 1);
-                            b.AddParameter(ClientInfo.UintToBytes((game.Flags & ~4u)), 2);
+                            b.AddParameter(ClientInfo.UintToBytes(game.Flags & ~4u), 2);
                             lobby.SendMessage(0x72723009u, b.Read(0, b.Length), 0);
                         }
                         for (i = 0; i < 4; i++)
@@ -79,7 +79,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                         if (OwnsGame)
                         {
                             cards = DealByte(52);
-                            dealer = (dealer + 1);
+                            dealer = dealer + 1;
                             SetData("cards", new Parameter(cards, 4), false, 1);
                             SetData("dealer", dealer, false, 1);
 
@@ -160,7 +160,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
             // announce yourself
             b.AddParameter(ClientInfo.IntToBytes(Lobby.MyID), 1);
             b.AddParameter(ClientInfo.IntToBytes(game.ID), 1);
-            b.AddParameter(ClientInfo.UintToBytes(Game.PlayerFlags[((LobbyProxy)Lobby).MemberIndexInGame(Lobby.MyID, Game.ID)] | 1u), 2);
+            b.AddParameter(ClientInfo.UintToBytes(Game.PlayerFlags[Lobby.MemberIndexInGame(Lobby.MyID, Game.ID)] | 1u), 2);
             lobby.SendMessage(0x72723002u, b.Read(0, b.Length), 0);
             b.Clear();
             b.AddParameter(ClientInfo.UintToBytes(0x7272AFFDu), 1);
@@ -230,7 +230,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                 if (OwnsGame)
                 {
                     if (Players[value] == null || Players[value].Player == null)
-                        DoSetSeat(value, ((LobbyProxy)lobby).Member(id));
+                        DoSetSeat(value, lobby.Member(id));
                 }
                 else
                 {
@@ -260,12 +260,8 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                 case 0x7272E006u:
                     for (; datapos < data.Length; )
                     {
-                        string key;
-                        Parameter p;
-
-                        key = Encoding.UTF8.GetString(data.GetParameter(ref datapos).content);
-                        p = data.GetParameter(ref datapos);
-                        DoParseGameToken(key, p);
+                        string key = Encoding.UTF8.GetString(data.GetParameter(ref datapos).content);
+                        DoParseGameToken(key, data.GetParameter(ref datapos));
                     }
                     break;
 
@@ -275,7 +271,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     int turn = state == GameState.Playing ? tp.NextToPlay : -1;
                     bool waitingOnPerson = turn >= 0 && (Players[turn].isDummy ? Players[turn].opposite : Players[turn]).Player != null;
                     for (i = 0; i < 4; i++)
-                        if (Players[i] != null && Players[i].Player != null && !((LobbyProxy)lobby).MemberInGame(Players[i].Player.ID, game.ID))
+                        if (Players[i] != null && Players[i].Player != null && !lobby.MemberInGame(Players[i].Player.ID, game.ID))
                         {
                             ByteBuilder b = new ByteBuilder();
                             b.AddParameter(ClientInfo.UintToBytes(0x7272AFFDu), 1);
@@ -308,11 +304,10 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     break;
 
                 case 0x7272C000u:
+                    // Bridge keeps no game-type data: each name and its value are read past.
                     for (; datapos < data.Length; )
                     {
-                        string key;
-
-                        key = Encoding.UTF8.GetString(data.GetParameter(ref datapos).content);
+                        data.GetParameter(ref datapos);
                         data.GetParameter(ref datapos);
                     }
                     break;
@@ -327,8 +322,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     break;
                 case BridgeCommands.StandUp:
 					if (!OwnsGame) break;
-                    Parameter param = data.GetParameter(ref datapos);
-                    int id = ClientInfo.GetInt(param.content, 0, 4);
+                    int id = ClientInfo.GetInt(data.GetParameter(ref datapos).content, 0, 4);
 
                     int cur = GetSeat(id);
                     DoSetSeat(cur, null);
@@ -336,20 +330,14 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     break;
                 case BridgeCommands.SitDown:
 					if (!OwnsGame) break;
-                    Parameter param1, param2;
-                    int id2;
-                    int seat;
-
-                    param1 = data.GetParameter(ref datapos);
-                    id2 = ClientInfo.GetInt(param1.content, 0, 4);
-                    param2 = data.GetParameter(ref datapos);
-                    seat = ClientInfo.GetInt(param2.content, 0, 4);
+                    int id2 = ClientInfo.GetInt(data.GetParameter(ref datapos).content, 0, 4);
+                    int seat = ClientInfo.GetInt(data.GetParameter(ref datapos).content, 0, 4);
                     if (seat < 0 || seat >= Players.Length)
                         break;
                     cur = GetSeat(id2);
 
                     if (cur == -1 && (Players[seat] == null || Players[seat].Player == null))
-                        DoSetSeat(seat, ((LobbyProxy)lobby).Member(id2));
+                        DoSetSeat(seat, lobby.Member(id2));
                     break;
                 case BridgeCommands.RequestBid:
                     bp.DoButtons(true);
@@ -357,20 +345,15 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     bp.Invalidate();
                     break;
                 case BridgeCommands.Bid:
-
-                    Parameter paramseat, paramBid;
-                    int seat2, bid;
-                    paramseat = data.GetParameter(ref datapos);
-                    seat2 = ClientInfo.GetInt(paramseat.content, 0, 4);
-                    paramBid = data.GetParameter(ref datapos);
-                    bid = ClientInfo.GetInt(paramBid.content, 0, 4);
-                    if (seat2 < 0 || seat2 >= bp.bids.Length || bid < 0 || bid >= BidPanel.bidnames.Length)
+                    int bidPosn = ClientInfo.GetInt(data.GetParameter(ref datapos).content, 0, 4);
+                    int bid = ClientInfo.GetInt(data.GetParameter(ref datapos).content, 0, 4);
+                    if (bidPosn < 0 || bidPosn >= bp.bids.Length || bid < 0 || bid >= BidPanel.bidnames.Length)
                         break;
 
-                    bp.DoBid(seat2, bid);
+                    bp.DoBid(bidPosn, bid);
                     bp.Invalidate();
 
-                    Console.WriteLine("Bid at " + seat2 + " of " + BidPanel.bidnames[bid]);
+                    Console.WriteLine("Bid at " + bidPosn + " of " + BidPanel.bidnames[bid]);
 
                     if (OwnsGame)
                         bp.NextBid();
@@ -380,22 +363,17 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                     tp.Invalidate();
                     break;
                 case BridgeCommands.PlayCard:
-
-                    Parameter paramseat2, paramCard;
-                    int seat3, card;
-                    paramseat2 = data.GetParameter(ref datapos);
-                    seat3 = ClientInfo.GetInt(paramseat2.content, 0, 4);
-                    paramCard = data.GetParameter(ref datapos);
-                    card = ClientInfo.GetInt(paramCard.content, 0, 4);
-                    if (seat3 < 0 || seat3 >= Players.Length)
+                    int cardPosn = ClientInfo.GetInt(data.GetParameter(ref datapos).content, 0, 4);
+                    int card = ClientInfo.GetInt(data.GetParameter(ref datapos).content, 0, 4);
+                    if (cardPosn < 0 || cardPosn >= Players.Length)
                         break;
 
                     try
                     {
-                        tp.DoCard(seat3, card);
+                        tp.DoCard(cardPosn, card);
                         tp.Invalidate();
 
-                        Console.WriteLine("Card at " + seat3 + ": " + BridgePlayer.formatCard(card));
+                        Console.WriteLine("Card at " + cardPosn + ": " + BridgePlayer.formatCard(card));
 
                         if (OwnsGame)
                             Pauser.RunAfterPause(tp, tp.NextPlay, 600);
@@ -449,7 +427,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                 {
                     if (Players[inx] == null)
                         Players[inx] = new BridgePlayer(this);
-                    Players[inx].Player = ((LobbyProxy)lobby).Member(id);
+                    Players[inx].Player = lobby.Member(id);
                 }
                 ((SetupForm)SetupForm).Update(game);
             }
@@ -463,7 +441,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
             }
             else if (sp[0] == "autofill")
             {
-				FillWithAI = !(0==ClientInfo.GetInt(p.content, 0, 4));
+				FillWithAI = ClientInfo.GetInt(p.content, 0, 4) != 0;
             }
             else if (sp[0] == "cards")
             {
@@ -484,7 +462,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 
         public override void ProcessGameChat(int MemberID, string msg, int scope)
         {
-            msg = (((LobbyProxy)lobby).Member(MemberID).Username + ": " + msg);
+            msg = lobby.Member(MemberID).Username + ": " + msg;
             ((SetupForm)SetupForm).Chat.AddLine(ChatColors[scope], msg);
         }
 
@@ -508,7 +486,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
                 if (Players[i].Player == null) continue;
 
                 if (Players[i].Player.ID != game.CreatorID)
-                    if ((Game.PlayerFlags[((LobbyProxy)Lobby).MemberIndexInGame(Players[i].Player.ID, Game.ID)] & 1u) == 0)
+                    if ((Game.PlayerFlags[Lobby.MemberIndexInGame(Players[i].Player.ID, Game.ID)] & 1u) == 0)
                         return false; // if someone isn't ready, return false
             }
             return true;

@@ -772,7 +772,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 		}
 		public static int suit_of(int card)
 		{
-			return (int) card/13;
+			return card/13;
 		}
 		public static string formatCard(int card)
 		{
@@ -866,8 +866,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 				// Look for anything but trumps
 				if (p.lengths[p.longest_suit_NT] == 0)
 				{
-					int high = p.highest_card(game.trumps);
-					return new Card(high, "Only trumps left");
+					return new Card(p.highest_card(game.trumps), "Only trumps left");
 				}
 				// Else look for opponents out of everything but trumps
 				if (cards_opponents_in_suit_H(game.trumps) <= 0)
@@ -1019,8 +1018,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 						{
 							if (p.i_have_winner(suit))
 							{
-								Card play = p.getPlay(new Card(p.highest_card(suit), "Cash winner"), t);
-                                return play;
+								return p.getPlay(new Card(p.highest_card(suit), "Cash winner"), t);
                             }
 							if (p.partner_has_winner(suit))
 							{
@@ -1756,7 +1754,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 			for (int i = 0; i<4; i++)
 			{
 				SolidBrush brush = new SolidBrush(Constants.suitcols[i]);
-				g.DrawImage((Image) Constants.suitimagessmall[i], x, y+i*15);
+				g.DrawImage(Constants.suitimagessmall[i], x, y+i*15);
 				int count2 = 0;
 				for (int j = 0; j<13; j++)
 					if (cards[j+i*13])
@@ -1773,7 +1771,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 					}
 				brush.Dispose();
 			}
-			g.DrawString(this.ToString(), f, Brushes.DarkBlue, (float)x, (float)(y-15));
+			g.DrawString(this.ToString(), f, Brushes.DarkBlue, x, y-15);
 			f.Dispose();
 		}
 		public override string ToString()

@@ -472,10 +472,10 @@ namespace TelvoNo.GameClient.GameTypes.Bridge.UI
 					Card chosen = controlling.GetCard(Tricks[currentTrick], player);
 					System.Console.WriteLine("Chose " + BridgePlayer.formatCard(chosen.Value) + " because " + chosen.Message);
 					card = chosen.Value;
-				} catch(System.Exception xyz)
+				} catch(System.Exception xerror)
 				{
 					card = 0;
-					System.Console.WriteLine("wtf ... " + xyz);
+					System.Console.WriteLine("wtf ... " + xerror);
 				}
 				SubmitCard(Tricks[currentTrick].played, card);
 			} else if (controlling.Player.ID == game.Lobby.MyID) {

@@ -296,7 +296,7 @@ public class SetupForm : System.Windows.Forms.Form {
 	private Color GetMemberColor(MemberInfo mi) {
 		if (this.game.GetSeat(mi.ID) < 0)
 			return Color.Aqua;
-		if ((this.game.Game.PlayerFlags[((LobbyProxy)this.game.Lobby).MemberIndexInGame(mi.ID, this.game.Game.ID)] & 1u) != 0)
+		if ((this.game.Game.PlayerFlags[this.game.Lobby.MemberIndexInGame(mi.ID, this.game.Game.ID)] & 1u) != 0)
   			return Color.Lime;
 		return Color.Yellow;
 	}
@@ -307,14 +307,14 @@ public class SetupForm : System.Windows.Forms.Form {
 		int oldsel = players.SelectedIndex;
 		players.Lines.Clear();
 		for (int i = 0; i < gi.Players.Length; i++) {
-			MemberInfo mi = ((LobbyProxy)game.Lobby).Member(gi.Players[i]); 
+			MemberInfo mi = game.Lobby.Member(gi.Players[i]); 
 			players.Lines.Add(new Line(GetMemberColor(mi), mi.DisplayName));
 		}
 		players.SelectedIndex = oldsel;
 		players.Refresh();
 		// Seat controls are refreshed only during setup; after the deal all four buttons stay
 		// hidden.
-		if ((int)game.state == (int)GameState.Setup) {
+		if (game.state == GameState.Setup) {
 			DoPositionUI(game.Players[0], northLabel, northButton, " (N)", 0);
 			DoPositionUI(game.Players[1], eastLabel, eastButton, " (E)", 1);
 			DoPositionUI(game.Players[2], southLabel, southButton, " (S)", 2);
@@ -368,8 +368,8 @@ public class SetupForm : System.Windows.Forms.Form {
 	}
 
 	private void ChatEntryKeyDown(object sender, System.Windows.Forms.KeyEventArgs e) {
-		// KeyValue 13 is Enter; the entry box is cleared after each send.
-		if (e.KeyValue == 13) {
+		// The entry box is cleared after each send.
+		if (e.KeyCode == Keys.Enter) {
 			game.Lobby.DoChat(2, chatEntry.Text, game.Game.ID);
 			chatEntry.Text = "";
 		}

@@ -282,7 +282,7 @@ namespace TelvoNo.Net.Games
                         }
                     }
                     
-                    // If the user is already logged in, disconnec the old connection
+                    // If the user is already logged in, disconnect the old connection
 
 					ClientInfo oldci = null;
 
@@ -567,7 +567,7 @@ namespace TelvoNo.Net.Games
 					case MSG_CHANGE_GAME_RULES: 
 					{
 						int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-                        GameInfo gi = (GameInfo)(games[gameid]);
+                        GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -594,7 +594,7 @@ namespace TelvoNo.Net.Games
                     case MSG_MODIFY_GAME_FLAGS:
                         {
                             int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-                            GameInfo gi = (GameInfo)(games[gameid]);
+                            GameInfo gi = (GameInfo)games[gameid];
 
                             if (gi == null)
                             {
@@ -636,11 +636,11 @@ namespace TelvoNo.Net.Games
 						int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
 						uint newflags = (uint)(0xFFFF & ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4));
 
-						DoLog("Member " + memid + " changing flags in game " + (gameid) + " to " + newflags);
+						DoLog("Member " + memid + " changing flags in game " + gameid + " to " + newflags);
 						DoServerLog(mem, gameid, "Set Game Flags", newflags.ToString("X8"));
 
 
-						GameInfo gi = (GameInfo)(games[gameid]);
+						GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -686,23 +686,23 @@ namespace TelvoNo.Net.Games
                     case MSG_PASS_TO_GAME:
                     {
                         int bcode = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-						int who = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
+						int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
 						
-						GameInfo gi = (GameInfo)(games[who]);
+						GameInfo gi = (GameInfo)games[gameid];
 
 						if (gi == null)
 						{
-                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.UnknownGame, who)), PARAM_STRING);
+                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.UnknownGame, gameid)), PARAM_STRING);
 							break;
 						}
 
-                        if (!MemberInGame(mem.ID, who))
+                        if (!MemberInGame(mem.ID, gameid))
                         {
-                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.Access, Strings.Game, who)), PARAM_STRING);
+                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.Access, Strings.Game, gameid)), PARAM_STRING);
                             break;
                         }
 
-						DoServerLog(mem, who, "Pass to Game Owner", (p.Length - pos) + " bytes to " + gi.CreatorID + ", code " + bcode.ToString("X8"));
+						DoServerLog(mem, gameid, "Pass to Game Owner", (p.Length - pos) + " bytes to " + gi.CreatorID + ", code " + bcode.ToString("X8"));
                         if (gi.Serverside)
                         {
                             gi.Game.GameMessage(mem.ID, (uint)bcode, p, pos);
@@ -711,7 +711,7 @@ namespace TelvoNo.Net.Games
 
                         ClientInfo pci = server[gi.CreatorID];
 
-                        bb.AddParameter(ClientInfo.IntToBytes(who), PARAM_INT);
+                        bb.AddParameter(ClientInfo.IntToBytes(gameid), PARAM_INT);
                         bb.AddParameter(ClientInfo.IntToBytes(mem.ID), PARAM_INT);
                         bb.Add(p.Read(pos, p.Length - pos));
                         pci.SendMessage((uint)bcode, bb.Read(0, bb.Length));
@@ -737,18 +737,18 @@ namespace TelvoNo.Net.Games
 					{
                         int bcode = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
                         int posbytes = pos;
-						int who = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
+						int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
 
-                        DoLog("Broadcasting " + bcode.ToString("X8") + " within game " + who);
+                        DoLog("Broadcasting " + bcode.ToString("X8") + " within game " + gameid);
 
-                        if (!MemberInGame(mem.ID, who))
+                        if (!MemberInGame(mem.ID, gameid))
                         {
-                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.BroadcastTo, Strings.Game, who)), PARAM_STRING);
+                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.BroadcastTo, Strings.Game, gameid)), PARAM_STRING);
                             break;
                         }
 
-						DoServerLog(mem, who, "Game Broadcast", (p.Length - pos) + " bytes, code " + bcode.ToString("X8"));
-                        GameBroadcast(who, (uint)bcode, p.Read(posbytes, p.Length-posbytes), PARAM_NONE);
+						DoServerLog(mem, gameid, "Game Broadcast", (p.Length - pos) + " bytes, code " + bcode.ToString("X8"));
+                        GameBroadcast(gameid, (uint)bcode, p.Read(posbytes, p.Length-posbytes), PARAM_NONE);
 
                         break;
 					}
@@ -756,22 +756,22 @@ namespace TelvoNo.Net.Games
                     {
                         int requester = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
                         int memid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-						int who = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-						bool success = (0 != ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4));
+						int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
+						bool success = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4) != 0;
 						string msg = Encoding.UTF8.GetString(p.GetParameter(ref pos).content);
 
-						GameInfo gi = (GameInfo)(games[who]);
+						GameInfo gi = (GameInfo)games[gameid];
 						ClientInfo pci = server[requester];
 
                         if (gi == null)
 						{
-                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.UnknownGame, who)), PARAM_STRING);
+                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.UnknownGame, gameid)), PARAM_STRING);
 							break;
 						}
 
 						if (gi.CreatorID != mem.ID)
 						{
-                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.Modify, Strings.Game, who)), PARAM_STRING);
+                            caller.SendMessage(MSG_ERROR, Encoding.UTF8.GetBytes(String.Format(Strings.NoRight, Strings.Modify, Strings.Game, gameid)), PARAM_STRING);
 							break;
 						}
 
@@ -781,7 +781,7 @@ namespace TelvoNo.Net.Games
 						if (success)
 							AddToGame(gi, pci, requester, 0);
 
-						DoServerLog(mem, who, "Join Request Response", (success ? "Allowed" : "Denied") + ": " + msg);
+						DoServerLog(mem, gameid, "Join Request Response", (success ? "Allowed" : "Denied") + ": " + msg);
 
 						pci.SendMessage(MSG_JOIN_RESPONSE, PrepareResponse(mem.ID, memid, success ? RESPONSE_ACK : RESPONSE_NAK, msg), PARAM_NONE);
 						break;
@@ -838,7 +838,7 @@ namespace TelvoNo.Net.Games
 					{
 						int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
 
-						GameInfo gi = (GameInfo)(games[gameid]);
+						GameInfo gi = (GameInfo)games[gameid];
 
 						if (gi == null)
 						{
@@ -852,8 +852,8 @@ namespace TelvoNo.Net.Games
                             break;
                         }
 
-						uint private_broadcast = (uint)ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-                        bool broadcast = (private_broadcast & DATA_FLAG_BROADCAST) != 0;
+						uint flags = (uint)ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
+                        bool broadcast = (flags & DATA_FLAG_BROADCAST) != 0;
                         
                         int retstart = pos;
 						while (pos < p.Length)
@@ -890,7 +890,7 @@ namespace TelvoNo.Net.Games
                     case MSG_GAME_TYPE_DATA:
                     {
                         int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-						GameInfo gi = (GameInfo)(games[gameid]);
+						GameInfo gi = (GameInfo)games[gameid];
 
 						if (gi == null)
 						{
@@ -911,8 +911,8 @@ namespace TelvoNo.Net.Games
 							string param = Encoding.UTF8.GetString(p.GetParameter(ref pos).content);
 							bb.AddParameter(Encoding.UTF8.GetBytes(param), PARAM_STRING);
 
-							Parameter data = (Parameter)(table[param] ?? new Parameter(new byte[0], 0));
-                            if (data.Type == 0)
+							Parameter data = (Parameter)(table[param] ?? new Parameter(new byte[0], PARAM_NONE));
+                            if (data.Type == PARAM_NONE)
                                 caller.SendMessage(MSG_WARNING, Encoding.UTF8.GetBytes(String.Format(Strings.NoData, Strings.Parameter, param)), PARAM_STRING);
 
 							DoLog("Got data under " + param + " for gametype " + gi.GameType + ": " + ByteBuilder.FormatParameter(data));
@@ -950,7 +950,7 @@ namespace TelvoNo.Net.Games
 
                         DoServerLog(mem, gameid, "Request Join Game", "Password " + (String.IsNullOrEmpty(pass) ? "not given" : "given"));
 
-                        GameInfo gi = (GameInfo)(games[gameid]);
+                        GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -1019,7 +1019,7 @@ namespace TelvoNo.Net.Games
                         int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
                         DoServerLog(mem, gameid, "Leave Game", "");
 
-                        GameInfo gi = (GameInfo)(games[gameid]);
+                        GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -1043,7 +1043,7 @@ namespace TelvoNo.Net.Games
                         int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
                         DoServerLog(mem, gameid, "Close Game", "");
 
-                        GameInfo gi = (GameInfo)(games[gameid]);
+                        GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -1078,7 +1078,7 @@ namespace TelvoNo.Net.Games
                         int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
                         uint flags = GAME_FLAG_STARTED | (uint)ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
 
-                        GameInfo gi = (GameInfo)(games[gameid]);
+                        GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -1108,7 +1108,7 @@ namespace TelvoNo.Net.Games
                     case MSG_SET_GAME_DATA:
                     {
                         int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-                        GameInfo gi = (GameInfo)(games[gameid]);
+                        GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -1142,7 +1142,7 @@ namespace TelvoNo.Net.Games
                     case MSG_GAME_DATA:
                     {
                         int gameid = ClientInfo.GetInt(p.GetParameter(ref pos).content, 0, 4);
-                        GameInfo gi = (GameInfo)(games[gameid]);
+                        GameInfo gi = (GameInfo)games[gameid];
 
                         if (gi == null)
                         {
@@ -1168,8 +1168,8 @@ namespace TelvoNo.Net.Games
                         {
                             string param = Encoding.UTF8.GetString(p.GetParameter(ref pos).content);
 
-                            Parameter data = (Parameter)(table[param] ?? new Parameter(new byte[0], 0));
-                            if (data.Type == 0)
+                            Parameter data = (Parameter)(table[param] ?? new Parameter(new byte[0], PARAM_NONE));
+                            if (data.Type == PARAM_NONE)
                                 caller.SendMessage(MSG_WARNING, Encoding.UTF8.GetBytes(String.Format(Strings.NoData, Strings.Parameter, param)), PARAM_STRING);
 
                             DoLog("Got data under " + param + " for game " + gi.Name + ": " + ByteBuilder.FormatParameter(data));
@@ -1204,13 +1204,13 @@ namespace TelvoNo.Net.Games
         /// <summary>
         /// Broadcasts a message to all players in a game.
         /// </summary>
-        /// /// <param name="gameid">Game ID to send the message to.</param>
+        /// <param name="gameid">Game ID to send the message to.</param>
         /// <param name="code">Message code.</param>
         /// <param name="msgbytes">Byte array contents of the message.</param>
         /// <param name="paramType">Parameter type the message is sent with.</param>
         public void GameBroadcast(int gameid, uint code, byte[] msgbytes, byte paramType)
         {
-            GameInfo gi = (GameInfo)(games[gameid]);
+            GameInfo gi = (GameInfo)games[gameid];
 
             if (gi == null)
                 return;

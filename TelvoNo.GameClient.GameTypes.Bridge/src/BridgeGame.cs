@@ -636,27 +636,27 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
             {
                 guys = Teams[1 - side];
                 gals = Teams[side];
-                int level1 = doubleinx;
+                int undertrick_inx = doubleinx;
                 if (gals.vulnerable)
-                    level1 += 3;
-                guys.undertricks += (-tricks) * points_undertricks[level1];
+                    undertrick_inx += 3;
+                guys.undertricks += (-tricks) * points_undertricks[undertrick_inx];
                 return;
             }
 
             guys = Teams[side];
             gals = Teams[1 - side];
 
-            int stieg = doubleinx * 5;
+            int double_offset = doubleinx * 5;
 
             guys.contract += points_tricks[denomination];
 
-            guys.contract += level * points_tricks[denomination + stieg + 5];
+            guys.contract += level * points_tricks[denomination + double_offset + 5];
 
             // bonus points
             guys.bonuses += points_bonuses[level];
 
             // in addition to tricks bid, get points for tricks beyond the number
-            guys.overtricks += tricks * points_tricks[denomination + stieg + 20];
+            guys.overtricks += tricks * points_tricks[denomination + double_offset + 20];
 
             if (guys.BelowLine >= 100)
             {

@@ -381,9 +381,9 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 						return new Bid(0, BidPanel.getLevel(b.bids[posn-2])+"NT is already game");
 					// Lowest NT bid above the current highest, e.g. highest 9 gives 2 + (12/5)*5 =
 					// 12.
-					int temp = 2 + ((b.highest+3)/5)*5;
-					if (BidPanel.getLevel(temp) <= max_level)
-						return new Bid(temp, "Raise in NT");
+					int nt_bid = 2 + ((b.highest+3)/5)*5;
+					if (BidPanel.getLevel(nt_bid) <= max_level)
+						return new Bid(nt_bid, "Raise in NT");
 					action = "Can't raise in NT, level is too high";
 				}
 				else
@@ -1755,19 +1755,19 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
 			{
 				SolidBrush brush = new SolidBrush(Constants.suitcols[i]);
 				g.DrawImage(Constants.suitimagessmall[i], x, y+i*15);
-				int count2 = 0;
+				int column = 0;
 				for (int j = 0; j<13; j++)
 					if (cards[j+i*13])
 					{
 						float width = g.MeasureString(Constants.cardnames[j], f).Width;
-						g.DrawString(Constants.cardnames[j], f, brush, x+15+count2*12-width/2, y+i*15);
+						g.DrawString(Constants.cardnames[j], f, brush, x+15+column*12-width/2, y+i*15);
 						if (active)
 							if (suit == -1 || suit == i || lengths[suit]==0)
 						{
-							regions[count++] = new ActiveRegion(x+15+count2*12-width/2, y+i*15, width, 10, j+i*13);
-							g.DrawLine(Pens.Aqua, x+15+count2*12-width/2, y+13+i*15, x+15+count2*12+width/2, y+13+i*15);
+							regions[count++] = new ActiveRegion(x+15+column*12-width/2, y+i*15, width, 10, j+i*13);
+							g.DrawLine(Pens.Aqua, x+15+column*12-width/2, y+13+i*15, x+15+column*12+width/2, y+13+i*15);
 						}
-						count2++;
+						column++;
 					}
 				brush.Dispose();
 			}

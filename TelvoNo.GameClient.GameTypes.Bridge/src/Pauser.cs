@@ -8,7 +8,7 @@ namespace TelvoNo.GameClient.GameTypes.Bridge
     {
         public static void RunAfterPause(System.Windows.Forms.Control c, MethodInvoker mi, int wait)
         {
-            PauseThread thread = new PauseThread(c, mi, wait);
+            new PauseThread(c, mi, wait);
         }
 
         private class PauseThread
